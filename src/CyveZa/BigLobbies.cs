@@ -128,7 +128,7 @@ public static class MaxConnectionsPatch {
             // Records what is being applied, so the callback can mark exactly that lobby id and
             // limit as done.
             updatingLobbyId = lobbyId; updatingLimit = limit; updatingLobby = true;
-            EOS_Lobby_UpdateLobby(interfaceHandle.InnerHandle, ref update, nint.Zero, LobbyUpdated);
+            EOS_Lobby_UpdateLobby(interfaceHandle.InnerHandle, ref update, IntPtr.Zero, LobbyUpdated);
         } catch { updatingLobby = false; nextLobbyAttempt = Time.unscaledTime + 5; throw; }
         finally { modification.Release(); }
     }

@@ -8,16 +8,12 @@ using Dissonance.Audio.Capture;
 using Dissonance.Audio.Codecs;
 using Dissonance.Audio.Codecs.Opus;
 using Dissonance.Audio.Codecs.Opus.OpusNative;
-using Dissonance.Datastructures;
-using Dissonance.Diagnostics;
-using Dissonance.Threading;
 using HarmonyLib;
 using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.Injection;
 using Il2CppSystem.Collections.Generic;
 using Mirror;
 using UnityEngine;
-using Object = UnityEngine.Object;
 namespace CyveZa;
 internal static class VoicePatches
 {
@@ -47,7 +43,7 @@ internal static class VoicePatches
 		}
 		catch (Exception arg)
 		{
-			harmony.UnpatchSelf();
+			harmony.UnpatchAll(harmony.Id);
 			VoiceSendHook.Dispose();
 			Ready = false;
 			Plugin.Log.LogError((object)$"[VOICE] Initialization failed; voice patches rolled back. Lobby cap still active. {arg}");
@@ -62,7 +58,7 @@ internal static class VoicePatches
 			return (method != null) ? new HarmonyMethod(typeof(VoicePatches), method, (Type[])null) : null;
 		}
 		MethodInfo methodInfo = AccessTools.Method(type, name, (Type[])null, (Type[])null) ?? throw new MissingMethodException(type.FullName, name);
-		harmony.Patch((MethodBase)methodInfo, Hook(prefix), Hook(postfix), (HarmonyMethod)null, (HarmonyMethod)null, (HarmonyMethod)null);
+		harmony.Patch((MethodBase)methodInfo, Hook(prefix), Hook(postfix), (HarmonyMethod)null, (HarmonyMethod)null);
 	}
 
 	[HarmonyPriority(0)]

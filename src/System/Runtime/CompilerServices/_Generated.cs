@@ -10,7 +10,6 @@ global using global::BepInEx.Unity.IL2CPP;
 global using global::BepInEx.Logging;
 global using global::Il2CppInterop.Runtime;
 global using global::Il2CppInterop.Runtime.Injection;
-global using global::Il2CppInterop.Runtime.Attributes;
 global using global::UnityEngine;
 global using global::System.Diagnostics;
 global using Object = UnityEngine.Object;

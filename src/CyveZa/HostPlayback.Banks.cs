@@ -1,0 +1,5 @@
+namespace CyveZa;
+
+internal static partial class HostPlayback {
+    static Bank CreateBank() => throw new NotImplementedException();
+}
