@@ -7,14 +7,16 @@ internal static partial class RelayQuality
 	{
 		if (!hosting)
 		{
-			// Leaving the host role gives the encoder back the bitrate it had before.
-			if (microphone != null && appliedMicrophone == microphone.Pointer)
+			// Leaving the host role gives the encoder back the bitrate it had before, and the next
+			// hosting session looks for its encoder at once.
+			if (microphone != null)
 			{
 				microphone.Bitrate = originalMicBitrate;
 			}
 			microphone = null;
 			appliedMicrophone = IntPtr.Zero;
 			lastMicBitrate = 0;
+			nextMicrophoneScan = 0f;
 			return;
 		}
 		// The capture pipeline can rebuild its encoder, so it is looked up again once a second.
