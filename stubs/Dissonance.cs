@@ -142,17 +142,15 @@ namespace Dissonance.Networking
             foreach (var b in bytes) Write(b);
             return this;
         }
-        PacketWriter Write(byte[] bytes, int offset, int length)
+        PacketWriter Write(Segment data)
         {
-            Write((ushort)length);
-            for (int i = 0; i < length; i++) Write(bytes[offset + i]);
+            Write((ushort)data.Count);
+            for (int i = 0; i < data.Count; i++) Write(data.Array[data.Offset + i]);
             return this;
         }
         PacketWriter Write(CodecSettings codec) => Write((byte)codec.Codec).Write(codec.FrameSize).Write((uint)codec.SampleRate);
         PacketWriter Header(MessageTypes type) => Write(Magic).Write((byte)type);
 
-        public PacketWriter WriteHandshakeRequest(CodecSettings codec, string name) => Header(MessageTypes.HandshakeRequest).Write(codec).Write(name);
-        public PacketWriter WriteHandshakeResponse(uint session, ushort clientId) => Header(MessageTypes.HandshakeResponse).Write(session).Write(clientId);
         public PacketWriter WriteClientState(uint session, string name, ushort playerId, CodecSettings codec, ReadOnlyCollection<string> rooms)
         {
             Header(MessageTypes.ClientState).Write(session).Write(name).Write(playerId).Write(codec).Write((ushort)rooms.Count);
@@ -160,18 +158,17 @@ namespace Dissonance.Networking
             return this;
         }
         public PacketWriter WriteRemoveClient(uint session, ushort playerId) => Header(MessageTypes.RemoveClient).Write(session).Write(playerId);
-        public PacketWriter WriteDeltaChannelState(uint session, bool joined, ushort playerId, string roomName) => Header(MessageTypes.DeltaChannelState).Write(session).Write((byte)(joined ? 1 : 0)).Write(playerId).Write(roomName);
         public PacketWriter WriteVoiceData(uint session, ushort senderId, byte options, ushort sequenceNumber, IReadOnlyList<(ushort Bitfield, ushort Recipient)> channels, byte[] encodedAudio)
         {
             Header(MessageTypes.VoiceData).Write(session).Write(senderId).Write(options).Write(sequenceNumber).Write((ushort)channels.Count);
             foreach (var channel in channels) Write(channel.Bitfield).Write(channel.Recipient);
-            return Write(encodedAudio, 0, encodedAudio.Length);
+            return Write(new Segment(new Il2CppStructArray<byte>(encodedAudio)));
         }
         public PacketWriter WriteRelay(uint session, IReadOnlyList<ushort> destinations, Segment data, bool reliable)
         {
             Header(reliable ? MessageTypes.ServerRelayReliable : MessageTypes.ServerRelayUnreliable).Write(session).Write((byte)destinations.Count);
             foreach (var destination in destinations) Write(destination);
-            return Write(data.Array, data.Offset, data.Count);
+            return Write(data);
         }
     }
 

@@ -7,7 +7,7 @@ using Epic.OnlineServices.Lobby;
 
 namespace Epic.OnlineServices
 {
-    public enum Result { Success = 0, InvalidParameters = 2, NotFound = 13 }
+    public enum Result { Success = 0, InvalidParameters = 2 }
 
     public class Handle : Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase
     {
@@ -40,7 +40,6 @@ namespace Epic.OnlineServices.Lobby
     public class LobbyModification : Handle
     {
         public uint MaxMembers { get; private set; }
-        public bool Released { get; private set; }
         [MethodImpl(MethodImplOptions.NoInlining)]
         public Result SetMaxMembers(ref LobbyModificationSetMaxMembersOptions options)
         {
@@ -48,7 +47,7 @@ namespace Epic.OnlineServices.Lobby
             MaxMembers = options.MaxMembers;
             return Result.Success;
         }
-        public void Release() => Released = true;
+        public void Release() { }
     }
 
     public class LobbyInterface : Handle

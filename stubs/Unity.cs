@@ -74,10 +74,7 @@ namespace UnityEngine
         public static string dataPath = "";
     }
 
-    public static class Debug
-    {
-        public static void Log(object message) => Console.WriteLine(message);
-    }
+    public static class Debug { }
 
     public static class Mathf
     {
