@@ -29,6 +29,8 @@ public class RelayQualityTests : IDisposable
     [DllImport(Opus)] static extern IntPtr opus_decoder_create(int rate, int channels, out int error);
     [DllImport(Opus)] static extern int opus_decode_float(IntPtr decoder, byte[] input, int length, float[] pcm, int capacity, int fec);
     [DllImport(Opus)] static extern void opus_decoder_destroy(IntPtr decoder);
+    /// <summary>Debian's libopus0 in the multiarch folder of the machine the test runs on (x86_64 or Arm).</summary>
+    static readonly string SystemOpus = $"/usr/lib/{(RuntimeInformation.ProcessArchitecture == Architecture.Arm64 ? "aarch64" : "x86_64")}-linux-gnu/{Opus}";
 
     readonly MirrorIgnoranceServer server = new() { SessionId = 7 };
     readonly List<NetworkConnection> guests = new();
@@ -46,7 +48,7 @@ public class RelayQualityTests : IDisposable
         Plugin.HostVoiceQuality.Value = hostQuality;
         dataPath = PluginHost.NewConfigFolder();
         var plugins = Directory.CreateDirectory(Path.Combine(dataPath, "Plugins", "x86_64")).FullName;
-        if (opus) File.CreateSymbolicLink(Path.Combine(plugins, "opus.dll"), "/usr/lib/x86_64-linux-gnu/libopus.so.0");
+        if (opus) File.CreateSymbolicLink(Path.Combine(plugins, "opus.dll"), SystemOpus);
         Application.dataPath = dataPath;
         VoicePatches.Ready = NetworkServer.active = true;
         Time.unscaledTime = 5000;
