@@ -48,7 +48,7 @@ namespace CyveZa
 					if (RelayQuality.Submit(job)) return true;
 				}
 			}
-			RelayToGuests(peer, recipients, copy, now);
+			RelayToGuests(peer, recipients, copy, now, payload);
 			return true;
 		}
 
