@@ -72,27 +72,27 @@ public class CapacityTests
     {
         PluginHost.Load();
         NetworkServer.active = false;
-        EventLoad.Tick();
+        UpdateRateCap.Tick();
         NetworkServer.tickRate = 60;
         Plugin.UpdateCapHz.Value = "15 Hz";
         NetworkServer.active = true;
-        EventLoad.Tick();
+        UpdateRateCap.Tick();
         Assert.Equal(15, NetworkServer.tickRate);
         Plugin.UpdateCapHz.Value = "Normal";
-        EventLoad.Tick();
+        UpdateRateCap.Tick();
         Assert.Equal(60, NetworkServer.tickRate);
 
         Plugin.UpdateCapHz.Value = "10 Hz";
-        EventLoad.Tick();
+        UpdateRateCap.Tick();
         NetworkServer.active = false;
-        EventLoad.Tick();
+        UpdateRateCap.Tick();
         Assert.Equal(60, NetworkServer.tickRate);
 
         NetworkServer.active = true;
-        EventLoad.Tick();
+        UpdateRateCap.Tick();
         NetworkServer.tickRate = 20;
         NetworkServer.active = false;
-        EventLoad.Tick();
+        UpdateRateCap.Tick();
         Assert.Equal(20, NetworkServer.tickRate);
         NetworkServer.tickRate = 60;
     }

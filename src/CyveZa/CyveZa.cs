@@ -19,7 +19,7 @@ namespace CyveZa;
 /// Caps Mirror's tickRate while hosting and remembers the game's own rate. Example: a game rate of
 /// 60 with a cap of 30 applies 30. With a cap of 0 the game rate is kept.
 /// </summary>
-internal static class EventLoad {
+internal static class UpdateRateCap {
     private static bool hosting;
     private static int previousRate;
     private static int appliedRate;

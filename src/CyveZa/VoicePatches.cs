@@ -254,7 +254,7 @@ public sealed class VoicePump : MonoBehaviour
 			RelayQuality.Tick();
 			Plugin.ApplyPendingSettings();
 			MaxConnectionsPatch.ApplyLive();
-			EventLoad.Tick();
+			UpdateRateCap.Tick();
 			VoiceRoster.Tick();
 			VoiceRoster.Flush();
 		}
