@@ -26,7 +26,7 @@ internal static partial class RelayQuality
 			microphone = VoiceRoster.CaptureComms?._capture?._encoder?._encoder?.TryCast<Dissonance.Audio.Codecs.Opus.OpusEncoder>()?._encoder;
 			if (microphone == null && Interlocked.Exchange(ref microphoneWarning, 1) == 0)
 			{
-				Plugin.Log.LogWarning((object)"[VOICE QUALITY] Host microphone encoder not found; Host Voice Quality is not applied yet.");
+				Plugin.Log.LogWarning("[VOICE QUALITY] Host microphone encoder not found; Host Voice Quality is not applied yet.");
 			}
 		}
 		if (microphone == null)
@@ -39,11 +39,11 @@ internal static partial class RelayQuality
 			originalMicBitrate = microphone.Bitrate;
 			lastMicBitrate = 0;
 		}
-		int num = Volatile.Read(ref microphoneBitrate);
-		if (num != lastMicBitrate)
+		int bitrate = Volatile.Read(ref microphoneBitrate);
+		if (bitrate != lastMicBitrate)
 		{
-			microphone.Bitrate = num;
-			lastMicBitrate = num;
+			microphone.Bitrate = bitrate;
+			lastMicBitrate = bitrate;
 		}
 	}
 
@@ -71,29 +71,29 @@ internal static partial class RelayQuality
 				Check(Native.EncoderCtl(encoder, 4002, bitrate));
 				appliedBitrate = bitrate;
 			}
-			int num;
+			int length;
 			fixed (byte* input = job.Data)
 			{
 				fixed (float* output = pcm)
 				{
 					fixed (byte* frame = encoded)
 					{
-						int num2 = Native.Decode(decoder, (nint)(input + job.AudioOffset), job.AudioLength, (nint)output, samples, 0);
-						Check(num2);
-						num = Native.Encode(encoder, (nint)output, num2, (nint)frame, encoded.Length);
-						Check(num);
+						int decoded = Native.Decode(decoder, (nint)(input + job.AudioOffset), job.AudioLength, (nint)output, samples, 0);
+						Check(decoded);
+						length = Native.Encode(encoder, (nint)output, decoded, (nint)frame, encoded.Length);
+						Check(length);
 					}
 				}
 			}
 			// The frame is the last field of the packet, so the new packet ends with it; its
 			// big-endian length sits in the two bytes before it.
-			byte[] array = new byte[job.AudioOffset + num];
-			Buffer.BlockCopy(job.Data, 0, array, 0, job.AudioOffset);
-			Buffer.BlockCopy(encoded, 0, array, job.AudioOffset, num);
-			array[job.AudioOffset - 2] = (byte)(num >> 8);
-			array[job.AudioOffset - 1] = (byte)num;
-			job.Data = array;
-			job.OutputAudioLength = num;
+			byte[] packet = new byte[job.AudioOffset + length];
+			Buffer.BlockCopy(job.Data, 0, packet, 0, job.AudioOffset);
+			Buffer.BlockCopy(encoded, 0, packet, job.AudioOffset, length);
+			packet[job.AudioOffset - 2] = (byte)(length >> 8);
+			packet[job.AudioOffset - 1] = (byte)length;
+			job.Data = packet;
+			job.OutputAudioLength = length;
 			job.Reencoded = true;
 			LastUsed = job.Submitted;
 			return true;

@@ -33,22 +33,22 @@ internal static partial class RelayQuality
 	{
 		// Hosting is published through a volatile field because Recompress reads it alongside the
 		// worker state, while Tick alone is the writer.
-		bool flag = (hosting = VoiceRoster.Enabled);
+		bool relaying = hosting = VoiceRoster.Enabled;
 		// The host microphone bitrate is written with Volatile so the encoder that reads it sees
 		// the latest value without a lock.
 		Volatile.Write(ref microphoneBitrate, Plugin.HostVoiceBitrate);
 		ApplyMicrophone();
 		// Zero means "not relaying", so leaving the host role also counts as a bitrate change and
 		// tears the worker down below.
-		int num = (flag ? Plugin.VoiceBitrate : 0);
-		if (num != applied)
+		int bitrate = relaying ? Plugin.VoiceBitrate : 0;
+		if (bitrate != applied)
 		{
-			bool flag2 = worker != null;
+			bool hadWorker = worker != null;
 			// Below 17000 bps the running worker is only retuned; it keeps its open codec streams
 			// and only the target value changes.
-			if (worker != null && num > 0 && num < 17000)
+			if (worker != null && bitrate > 0 && bitrate < 17000)
 			{
-				worker.SetBitrate(num);
+				worker.SetBitrate(bitrate);
 			}
 			else
 			{
@@ -56,62 +56,62 @@ internal static partial class RelayQuality
 				worker = null;
 				unavailable = false;
 				// At 17000 bps or more no worker is created and guests get their original packets.
-				if (num > 0 && num < 17000)
+				if (bitrate > 0 && bitrate < 17000)
 				{
 					try
 					{
 						// Opus is loaded from the game's own Plugins/x86_64 folder; if the load or
 						// worker start throws, unavailable stays set until the next change.
 						Native.Load(Path.Combine(Application.dataPath, "Plugins", "x86_64", "opus.dll"));
-						worker = new Worker(num);
+						worker = new Worker(bitrate);
 					}
-					catch (Exception arg)
+					catch (Exception exception)
 					{
 						unavailable = true;
-						Plugin.Log.LogWarning((object)$"[VOICE QUALITY] Guest recompression unavailable; preserving original packets: {arg.Message}");
+						Plugin.Log.LogWarning($"[VOICE QUALITY] Guest recompression unavailable; preserving original packets: {exception.Message}");
 					}
 				}
 			}
-			bool flag3 = worker != null;
+			bool hasWorker = worker != null;
 			// Guest quality state is reset only when switching between recompressing and
 			// forwarding while relaying stays on, e.g. 12000 to 16000 bps when the second load
 			// fails.
-			if (applied > 0 && num > 0 && flag2 != flag3)
+			if (applied > 0 && bitrate > 0 && hadWorker != hasWorker)
 			{
 				VoiceRoster.ResetGuestQuality();
 			}
-			applied = num;
+			applied = bitrate;
 			// Counters restart on every change so the first report never mixes two bitrates.
-			inputBytes = (outputBytes = 0L);
-			reencodedFrames = (fallbackFrames = 0);
+			inputBytes = outputBytes = 0;
+			reencodedFrames = fallbackFrames = 0;
 			nextStatistics = Time.unscaledTime + 10f;
-			if (num > 0)
+			if (bitrate > 0)
 			{
-				Plugin.Log.LogInfo((object)$"[VOICE QUALITY] Guest target {Plugin.VoicePercentage}% ({num}bps); relay {(Recompress ? "background recompression" : "original packets")}.");
+				Plugin.Log.LogInfo($"[VOICE QUALITY] Guest target {Plugin.VoicePercentage}% ({bitrate}bps); relay {(Recompress ? "background recompression" : "original packets")}.");
 			}
 		}
 		if (worker == null)
 		{
 			return;
 		}
-		string result;
+		string error;
 		// Errors are drained every tick but only one is logged per 10 seconds; the rest are
 		// discarded.
-		while (worker.Errors.TryDequeue(out result))
+		while (worker.Errors.TryDequeue(out error))
 		{
 			if (Time.unscaledTime >= nextWarning)
 			{
 				nextWarning = Time.unscaledTime + 10f;
-				Plugin.Log.LogWarning((object)("[VOICE QUALITY] " + result));
+				Plugin.Log.LogWarning("[VOICE QUALITY] " + error);
 			}
 		}
-		while (worker.Completed.TryDequeue(out var result2))
+		while (worker.Completed.TryDequeue(out var job))
 		{
-			inputBytes += result2.AudioLength;
+			inputBytes += job.AudioLength;
 			// Fallback frames count at their original size, so output equals input when nothing
 			// was re-encoded.
-			outputBytes += (result2.Reencoded ? result2.OutputAudioLength : result2.AudioLength);
-			if (result2.Reencoded)
+			outputBytes += job.Reencoded ? job.OutputAudioLength : job.AudioLength;
+			if (job.Reencoded)
 			{
 				reencodedFrames++;
 			}
@@ -119,14 +119,14 @@ internal static partial class RelayQuality
 			{
 				fallbackFrames++;
 			}
-			VoiceRoster.FinishQuality(result2);
+			VoiceRoster.FinishQuality(job);
 		}
 		if (Time.unscaledTime >= nextStatistics && reencodedFrames + fallbackFrames > 0)
 		{
 			nextStatistics = Time.unscaledTime + 10f;
-			Plugin.Log.LogDebug((object)$"[VOICE QUALITY] Payload bytes {inputBytes} -> {outputBytes}; reencoded={reencodedFrames}, original fallbacks={fallbackFrames}.");
-			inputBytes = (outputBytes = 0L);
-			reencodedFrames = (fallbackFrames = 0);
+			Plugin.Log.LogDebug($"[VOICE QUALITY] Payload bytes {inputBytes} -> {outputBytes}; reencoded={reencodedFrames}, original fallbacks={fallbackFrames}.");
+			inputBytes = outputBytes = 0;
+			reencodedFrames = fallbackFrames = 0;
 		}
 	}
 	/// <summary>
@@ -145,7 +145,7 @@ internal static partial class RelayQuality
 		if (!worker.Input.TryAdd(job) && Time.unscaledTime >= nextWarning)
 		{
 			nextWarning = Time.unscaledTime + 10f;
-			Plugin.Log.LogWarning((object)"[VOICE QUALITY] Encoder queue full; dropping voice instead of building latency. Set quality to 100% to disable guest recompression.");
+			Plugin.Log.LogWarning("[VOICE QUALITY] Encoder queue full; dropping voice instead of building latency. Set quality to 100% to disable guest recompression.");
 		}
 		return true;
 	}
@@ -224,7 +224,7 @@ internal static partial class RelayQuality
 		{
 			try
 			{
-				foreach (Job item in Input.GetConsumingEnumerable())
+				foreach (Job job in Input.GetConsumingEnumerable())
 				{
 					if (stopped)
 					{
@@ -233,69 +233,69 @@ internal static partial class RelayQuality
 
 					// Jobs queued for more than 0.2 s are discarded without completing, because
 					// late voice is worse than lost voice.
-					if ((double)(Stopwatch.GetTimestamp() - item.Submitted) / (double)Stopwatch.Frequency > 0.2)
+					if ((double)(Stopwatch.GetTimestamp() - job.Submitted) / Stopwatch.Frequency > 0.2)
 					{
 						continue;
 					}
-					var key = (item.Name, item.Connection);
+					var key = (job.Name, job.Connection);
 					// A key that failed once is forwarded unchanged for the rest of this worker's
 					// life.
 					if (unsupported.Contains(key))
 					{
-						Completed.Enqueue(item);
+						Completed.Enqueue(job);
 						continue;
 					}
 					try
 					{
-						if (!streams.TryGetValue(key, out var value))
+						if (!streams.TryGetValue(key, out var stream))
 						{
-							streams[key] = value = new Stream(item, bitrate);
+							streams[key] = stream = new Stream(job, bitrate);
 						}
 						// When Encode returns false the job is not completed, so that frame is
 						// dropped.
-						if (value.Encode(item, Volatile.Read(ref bitrate)))
+						if (stream.Encode(job, Volatile.Read(ref bitrate)))
 						{
-							Completed.Enqueue(item);
+							Completed.Enqueue(job);
 						}
 					}
 					catch (Exception ex)
 					{
 						// A single stream must never compromise another player, and any codec error falls back
 						// to the original packet.
-						if (streams.Remove(key, out var value2))
+						if (streams.Remove(key, out var failed))
 						{
-							value2.Dispose();
+							failed.Dispose();
 						}
 						unsupported.Add(key);
 						if (Errors.IsEmpty)
 						{
 							Errors.Enqueue("Recompression failed for a voice stream; forwarding original frame: " + ex.Message);
 						}
-						Completed.Enqueue(item);
+						Completed.Enqueue(job);
 					}
 					if (streams.Count <= 0)
 					{
 						continue;
 					}
-					List<(string, nint)> list = null;
-					foreach (KeyValuePair<(string Name, nint Connection), Stream> stream in streams)
+					List<(string, nint)> idle = null;
+					foreach (var entry in streams)
 					{
 						// Idle time is measured from the current job's submit time, so streams are
 						// only freed while voice traffic keeps arriving; after 15 s without a
 						// frame a stream is freed.
-						if (item.Submitted - stream.Value.LastUsed > Stopwatch.Frequency * 15L)
+						if (job.Submitted - entry.Value.LastUsed > Stopwatch.Frequency * 15)
 						{
-							(list ?? (list = new List<(string, nint)>())).Add(stream.Key);
+							(idle ??= new List<(string, nint)>()).Add(entry.Key);
 						}
 					}
-					if (list == null)
+					if (idle == null)
 					{
 						continue;
 					}
-					foreach (var item2 in list)
+					foreach (var idleKey in idle)
 					{
-						streams[item2].Dispose();
-						streams.Remove(item2);
+						streams[idleKey].Dispose();
+						streams.Remove(idleKey);
 					}
 				}
 			}
@@ -303,14 +303,14 @@ internal static partial class RelayQuality
 			{
 				// Cleanup runs on the worker thread after the loop ends, so the codecs are freed
 				// by their owning thread and no other.
-				foreach (Stream value3 in streams.Values)
+				foreach (Stream stream in streams.Values)
 				{
-					value3.Dispose();
+					stream.Dispose();
 				}
 				streams.Clear();
 				// Leftover jobs are drained before Dispose so the collection is empty when it is
 				// released.
-				while (Input.TryTake(out var _))
+				while (Input.TryTake(out _))
 				{
 				}
 				Input.Dispose();
