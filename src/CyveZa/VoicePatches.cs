@@ -41,12 +41,12 @@ internal static class VoicePatches
 			ClassInjector.RegisterTypeInIl2Cpp<VoicePump>();
 			Ready = true;
 		}
-		catch (Exception arg)
+		catch (Exception exception)
 		{
 			harmony.UnpatchAll(harmony.Id);
 			VoiceSendHook.Dispose();
 			Ready = false;
-			Plugin.Log.LogError((object)$"[VOICE] Initialization failed; voice patches rolled back. Lobby cap still active. {arg}");
+			Plugin.Log.LogError($"[VOICE] Initialization failed; voice patches rolled back. Lobby cap still active. {exception}");
 			throw;
 		}
 	}
@@ -55,10 +55,10 @@ internal static class VoicePatches
 	{
 		HarmonyMethod Hook(string method)
 		{
-			return (method != null) ? new HarmonyMethod(typeof(VoicePatches), method, (Type[])null) : null;
+			return method != null ? new HarmonyMethod(typeof(VoicePatches), method) : null;
 		}
-		MethodInfo methodInfo = AccessTools.Method(type, name, (Type[])null, (Type[])null) ?? throw new MissingMethodException(type.FullName, name);
-		harmony.Patch((MethodBase)methodInfo, Hook(prefix), Hook(postfix), (HarmonyMethod)null, (HarmonyMethod)null);
+		MethodInfo methodInfo = AccessTools.Method(type, name) ?? throw new MissingMethodException(type.FullName, name);
+		harmony.Patch(methodInfo, Hook(prefix), Hook(postfix));
 	}
 
 	[HarmonyPriority(0)]
@@ -202,7 +202,7 @@ internal static class VoicePatches
 	{
 		// The previous flag is restored instead of being cleared, so nested replays keep
 		// suppression until the outermost one returns.
-		bool num = replayingRadio;
+		bool wasReplaying = replayingRadio;
 		replayingRadio = true;
 		try
 		{
@@ -216,7 +216,7 @@ internal static class VoicePatches
 		}
 		finally
 		{
-			replayingRadio = num;
+			replayingRadio = wasReplaying;
 		}
 	}
 
