@@ -39,12 +39,12 @@ internal static class VoiceSendHook
 
         // Class constructors run first so the native class pointers read below are populated.
         RuntimeHelpers.RunClassConstructor(typeof(Il2CppSystem.ArraySegment<byte>).TypeHandle);
-        uint pointer = 0;
+        uint align = 0;
         RuntimeHelpers.RunClassConstructor(typeof(MirrorConn).TypeHandle);
         // Installing is refused unless the connection is eight bytes and the segment is sixteen,
         // since the detour signature assumes exactly those sizes.
-        if (IL2CPP.il2cpp_class_value_size(Il2CppClassPointerStore<MirrorConn>.NativeClassPtr, ref pointer) != 8 ||
-            IL2CPP.il2cpp_class_value_size(Il2CppClassPointerStore<Il2CppSystem.ArraySegment<byte>>.NativeClassPtr, ref pointer) != 16)
+        if (IL2CPP.il2cpp_class_value_size(Il2CppClassPointerStore<MirrorConn>.NativeClassPtr, ref align) != 8 ||
+            IL2CPP.il2cpp_class_value_size(Il2CppClassPointerStore<Il2CppSystem.ArraySegment<byte>>.NativeClassPtr, ref align) != 16)
         {
             throw new InvalidOperationException("Voice transport struct layout changed.");
         }
