@@ -426,7 +426,7 @@ namespace CyveZa
 		private static Il2CppSystem.Collections.ObjectModel.ReadOnlyCollection<string> HostRooms()
 		{ var list = new Il2CppSystem.Collections.Generic.List<string>();
 			foreach (var room in roomNames) list.Add(room);
-			return new Il2CppSystem.Collections.ObjectModel.ReadOnlyCollection<string>(((Il2CppSystem.Collections.Generic.List<string>)list).Cast<Il2CppSystem.Collections.Generic.IList<string>>()); }
+			return new Il2CppSystem.Collections.ObjectModel.ReadOnlyCollection<string>(list.Cast<Il2CppSystem.Collections.Generic.IList<string>>()); }
 		private static void SendState(Peer listener, Peer source)
 		{ var participant = source.Info; var packet = Writer().WriteClientState(session, participant.PlayerName, participant.PlayerId, participant.CodecSettings, source.Host ? HostRooms() : participant.Rooms); Send(listener, packet.Written, true); }
 		private static void SendRemove(Peer listener, ushort id) { Send(listener, Writer().WriteRemoveClient(session, id).Written, true); }
@@ -490,7 +490,7 @@ namespace CyveZa
 				data = Writer().WriteClientState(session, safe.Info.PlayerName, sourceId, safe.Info.CodecSettings, HostRooms()).Written;
 			// Host channel deltas are dropped because the rewritten state above already carries
 			// the host's room list.
-			if (delta && (int?)hostId == sourceId) return false;
+			if (delta && hostId == sourceId) return false;
 			return true;
 		}
 
@@ -499,7 +499,7 @@ namespace CyveZa
 			while (source.Onset.Count >= Slots) source.Onset.Dequeue();
 			source.Onset.Enqueue((now, copy)); packet ??= new Il2CppSystem.ArraySegment<byte>(new Il2CppStructArray<byte>(copy));
 			foreach (var id in recipients)
-				if (id != source.Id && (int?)hostId != id && peers.TryGetValue(id, out var listener)
+				if (id != source.Id && hostId != id && peers.TryGetValue(id, out var listener)
 					&& listener.Roster.TryGetValue(source.Id, out var due) && Audible(source, listener))
 				{
 					// Before a listener's due time, frames are queued instead of sent, preserving
@@ -514,7 +514,7 @@ namespace CyveZa
 			foreach (var peer in peers.Values) peer.Onset.Clear();
 			foreach (var peer in peers.Values.Where(p => !p.Host))
 				foreach (var id in peer.Roster.Keys.ToArray())
-					if ((int?)hostId != id) { SendRemove(peer, id); peer.Roster.Remove(id); }
+					if (hostId != id) { SendRemove(peer, id); peer.Roster.Remove(id); }
 			nextRefresh = 0;
 		}
 		internal static bool BeforeUse(RadioVoiceAssigner radio, PeckContext context)
