@@ -143,7 +143,7 @@ public static class MaxConnectionsPatch {
     /// to a writable int property named maxConnections.
     /// </summary>
     public static void ApplyToEosServer(object server) {
-        try { var property = server?.GetType().GetProperty("maxConnections", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic); if (property != null && property.CanWrite && property.PropertyType == typeof(int)) property.SetValue(server, ConfiguredMaxConnections); }
+        try { var property = server?.GetType().GetProperty("maxConnections", InstanceFlags); if (property != null && property.CanWrite && property.PropertyType == typeof(int)) property.SetValue(server, ConfiguredMaxConnections); }
         catch (Exception ex) { Plugin.Log.LogWarning($"Failed to set EOS server maxConnections {ex}"); }
     }
     /// <summary>
@@ -157,7 +157,7 @@ public static class MaxConnectionsPatch {
             var optionsType = lobbyModificationSetMaxMembersOptionsType ?? (lobbyModificationSetMaxMembersOptionsType = Plugin.ResolveKnownType("Epic.OnlineServices.Lobby.LobbyModificationSetMaxMembersOptions"));
             if (optionsType == null) { Plugin.Log.LogWarning("Failed to set EOS lobby MaxMembers: options type not found"); return; }
             var options = Activator.CreateInstance(optionsType); SetNumericMember(options, "MaxMembers", ConfiguredMaxConnections);
-            var method = setMaxMembersMethod ?? (setMaxMembersMethod = lobbyModification.GetType().GetMethod("SetMaxMembers", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic));
+            var method = setMaxMembersMethod ?? (setMaxMembersMethod = lobbyModification.GetType().GetMethod("SetMaxMembers", InstanceFlags));
             if (method == null) { Plugin.Log.LogWarning("Failed to set EOS lobby MaxMembers SetMaxMembers method not found"); return; }
             var result = method.Invoke(lobbyModification, new object[] { options });
             if (result == null || result.ToString() != "Success") Plugin.Log.LogError($"[CAPACITY] EOS SetMaxMembers({ConfiguredMaxConnections}) failed: {result}");
