@@ -1,0 +1,14 @@
+global using global::System;
+global using global::System.Collections.Generic;
+global using global::System.IO;
+global using global::System.Linq;
+global using global::System.Threading;
+global using global::System.Threading.Tasks;
+global using global::BepInEx;
+global using global::BepInEx.Unity.IL2CPP;
+global using global::BepInEx.Logging;
+global using global::Il2CppInterop.Runtime;
+global using global::Il2CppInterop.Runtime.Injection;
+global using global::UnityEngine;
+global using global::System.Diagnostics;
+global using Object = UnityEngine.Object;
