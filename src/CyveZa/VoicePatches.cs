@@ -61,7 +61,7 @@ internal static class VoicePatches
 		harmony.Patch(methodInfo, Hook(prefix), Hook(postfix));
 	}
 
-	[HarmonyPriority(0)]
+	[HarmonyPriority(Priority.Last)]
 	private static bool Receive(MirrorIgnoranceServer __instance, NetworkConnection source, DissonanceNetworkMessage msg, bool __runOriginal)
 	{
 		if (!__runOriginal)
