@@ -90,7 +90,7 @@ internal static partial class HostPlayback {
             Slot slot = null;
             foreach (var bank in banks) { foreach (var candidate in bank.Slots) if (!candidate.Used) { slot = candidate; break; } if (slot != null) break; }
             if (slot == null) {
-                int maxBanks = (Math.Clamp(MaxConnectionsPatch.ConfiguredMaxConnections, 1, 128) + 12 - 1) / 12;
+                int maxBanks = (Math.Clamp(MaxConnectionsPatch.ConfiguredMaxConnections, 1, 128) + VoiceRoster.Slots - 1) / VoiceRoster.Slots;
                 if (banks.Count >= maxBanks) return false;
                 var created = CreateBank(); banks.Add(created); slot = created.Slots[0];
                 Plugin.Log.LogInfo($"[VOICE] Independent native host cue bank {banks.Count} created: {created.Slots.Count} slots. Multiplayer audio validation required.");

@@ -10,7 +10,7 @@ internal static partial class HostPlayback {
         if (template == null) throw new InvalidOperationException("No game voice cue to take the voice mixer from.");
         var bank = new Bank { Mixer = UnityEngine.Object.Instantiate(template) }; bank.Mixer.name = $"Host voice bank {banks.Count + 1}";
         var groups = bank.Mixer.FindMatchingGroups(string.Empty);
-        for (int i = 0; i < 12; i++) {
+        for (int i = 0; i < VoiceRoster.Slots; i++) {
             var bus = new GameObject($"{bank.Mixer.name} cue {i}").AddComponent<AudioBus>(); bus.mixerGroup = groups[i]; AudioBus.S_AllMixerGroups.Add(groups[i]);
             var cue = bus.gameObject.AddComponent<SoundCue>(); cue.bus = bus; cue.index = i;
             bank.Slots.Add(new Slot { Bank = bank, Index = i, Group = groups[i], Bus = bus, Cue = cue });
