@@ -486,8 +486,8 @@ namespace CyveZa
 			if (voice && peers.TryGetValue(sourceId, out var source) && (IsMuted(source) || !Audible(source, listener))) return false;
 			// The host's client state is rewritten to list the host's joined radio rooms instead
 			// of its own rooms, so guests route radio channels through the host's single slot.
-			if (state && hostId == sourceId && peers.TryGetValue(sourceId, out var safe))
-				data = Writer().WriteClientState(session, safe.Info.PlayerName, sourceId, safe.Info.CodecSettings, HostRooms()).Written;
+			if (state && hostId == sourceId && peers.TryGetValue(sourceId, out var hostPeer))
+				data = Writer().WriteClientState(session, hostPeer.Info.PlayerName, sourceId, hostPeer.Info.CodecSettings, HostRooms()).Written;
 			// Host channel deltas are dropped because the rewritten state above already carries
 			// the host's room list.
 			if (delta && hostId == sourceId) return false;
